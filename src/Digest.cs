@@ -25,6 +25,16 @@ namespace Calteto.Digest{
 		string C14NBody{get;}
 		MSXML2.DOMDocument40 IRMarkedDoc{get;}
 	}
+
+	/// <summary>
+	/// The COM source (events) interface of Digest; Digest raises no events.
+	/// </summary>
+	[ComVisible(true)]
+	[Guid("5B0E8C2A-3D4F-4A61-9C7E-2F8D1B6A4E93")]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	public interface _DigestSource
+	{
+	}
 	#endregion
 	#region Classes
 	[ComVisible(true)]
@@ -469,9 +479,9 @@ namespace Calteto.Digest{
 			{
 				string B = string.Empty ;
 				
-				if ( _Doc.IRmark != null )
+				if ( _Doc.Signature != null )
 				{
-					B = _Doc.IRmark.OuterXml;
+					B = _Doc.Signature.ParentNode.OuterXml;
 				}
 
 				return B;
@@ -863,7 +873,8 @@ namespace Calteto.Digest{
 					NamespaceManager);
 
 				ReplaceChild =  this.SelectSingleNode("*/" + EnvelopeNamespacePrefix + ":Body", NamespaceManager);
-				ReplaceChild.ReplaceChild(N.ParentNode, IRenvelopeparent);
+				ReplaceChild.ReplaceChild(N.ParentNode.CloneNode(true), IRenvelopeparent);
+				N.RemoveChild(this._IRmark);
 
 			}
 			catch (Exception exp)
