@@ -344,7 +344,8 @@ namespace Calteto.Digest{
 		#region Methods
 
 		/// <summary>
-		/// Validates the XmlDsigs signature.
+		/// Validates the XmlDsigs signature: the SignedInfo, canonicalised where it stands, must carry
+		/// the signature of the receipt's X509 certificate, else a CryptographicException is thrown.
 		/// </summary>
 		public void CheckSignature()
 		{
@@ -354,6 +355,26 @@ namespace Calteto.Digest{
 				Signature sig = new Signature();
 				sig.LoadXml(this._Doc.Signature as System.Xml.XmlElement);
 				
+				//The SignedInfo is canonicalised on its own, with the namespaces in scope where it stands.
+				XmlNode Source = ((XmlElement)this._Doc.Signature).GetElementsByTagName("SignedInfo", SignedXml.XmlDsigNamespaceUrl)[0];
+				XmlDocument SignedInfo = new XmlDocument();
+				SignedInfo.PreserveWhitespace = true;
+				SignedInfo.AppendChild(SignedInfo.ImportNode(Source, true));
+				foreach (XmlNode Namespace in Source.SelectNodes("namespace::*[name() != 'xml']"))
+				{
+					SignedInfo.DocumentElement.SetAttribute(Namespace.Name, Namespace.Value);
+				}
+
+				Transform C14N = sig.SignedInfo.CanonicalizationMethodObject;
+				C14N.LoadInput(SignedInfo);
+				SignatureDescription Description = (SignatureDescription)CryptoConfig.CreateFromName(sig.SignedInfo.SignatureMethod);
+				HashAlgorithm Hash = Description.CreateDigest();
+				Hash.ComputeHash((Stream)C14N.GetOutput(typeof(Stream)));
+				System.Security.Cryptography.X509Certificates.X509Certificate2 Certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(this.X509Certificate);
+				if (! Description.CreateDeformatter(Certificate.PublicKey.Key).VerifySignature(Hash, sig.SignatureValue))
+				{
+					throw new CryptographicException("The signature does not match the IRmark receipt.");
+				}
 			}
 			catch (Exception)
 			{
@@ -814,7 +835,7 @@ namespace Calteto.Digest{
 					XmlNode N = null;
 					N = _Body.SelectSingleNode("CC:SuccessResponse/*/CC:Message", NamespaceManager);
 					
-					if (N != null)
+					if (N != null && N.Attributes["code"] != null)
 					{
 						Code  = ((XmlNode)N.Attributes["code"]).Value;
 						try

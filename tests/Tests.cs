@@ -102,11 +102,16 @@ namespace Calteto.Digest.Tests
 		}
 
 		[Fact]
-		public void CheckSignatureThrowsOnACertificateThatIsNotOne()
+		public void CheckSignatureThrowsOnABadCertificateOrAnAlteredReceipt()
 		{
 			DigestTests.UseProfile();
 			Response response = new Response();
 			response.XML = DigestTests.Sample("response.xml").Replace("MIICPDCCAaWgAwIBAgIU", "AAAA");
+			response.LoadResponse();
+			Assert.Throws<CryptographicException>(() => response.CheckSignature());
+
+			// The receipt's signature no longer matches once the IRmark it holds is altered.
+			response.XML = DigestTests.Sample("response.xml").Replace("BI4KNUKjCl4VtaTZDNmZGVv98eE=</dsig:DigestValue>", "AI4KNUKjCl4VtaTZDNmZGVv98eE=</dsig:DigestValue>");
 			response.LoadResponse();
 			Assert.Throws<CryptographicException>(() => response.CheckSignature());
 		}
