@@ -433,7 +433,7 @@ namespace Calteto.Digest{
 		{
 			get
 			{
-				return Convert.FromBase64String(_Doc.X509Certificate); ;
+				return Convert.FromBase64String(_Doc.X509Certificate);
 			}
 		}
 
@@ -559,7 +559,7 @@ namespace Calteto.Digest{
 		private string FindDocTypeClass()
 		{
 			string DocTypeElementName= System.Configuration.ConfigurationSettings.AppSettings["DOC_TYPE_ELEMENT_NAME"];
-			string DocTypeClass = FindDocTypeClass(this.DocumentElement as XmlNode, DocTypeElementName);
+			string DocTypeClass = FindDocTypeClass(this.DocumentElement, DocTypeElementName);
 
 			if (DocTypeClass == String.Empty)
 			{
@@ -837,7 +837,7 @@ namespace Calteto.Digest{
 					
 					if (N != null && N.Attributes["code"] != null)
 					{
-						Code  = ((XmlNode)N.Attributes["code"]).Value;
+						Code  = N.Attributes["code"].Value;
 						try
 						{
 							B = Int32.Parse(Code);
