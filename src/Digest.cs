@@ -714,8 +714,7 @@ namespace Calteto.Digest{
 
 				if ( (_Body != null ) && (Signature != null))
 				{
-					XmlNode N = null;
-					N = _Body.SelectSingleNode("CC:SuccessResponse/CC:IRmarkReceipt/dsig:Signature/dsig:SignedInfo/dsig:Reference/dsig:DigestValue",
+					XmlNode N = _Body.SelectSingleNode("CC:SuccessResponse/CC:IRmarkReceipt/dsig:Signature/dsig:SignedInfo/dsig:Reference/dsig:DigestValue",
 						NamespaceManager);
 					
 					if (N != null)
@@ -765,8 +764,7 @@ namespace Calteto.Digest{
 
 				if ( (_Body != null ) && (Signature != null))
 				{
-					XmlNode N = null;
-					N = _Body.SelectSingleNode("CC:SuccessResponse/CC:IRmarkReceipt/dsig:Signature/dsig:KeyInfo/dsig:X509Data/dsig:X509Certificate",
+					XmlNode N = _Body.SelectSingleNode("CC:SuccessResponse/CC:IRmarkReceipt/dsig:Signature/dsig:KeyInfo/dsig:X509Data/dsig:X509Certificate",
 						NamespaceManager);
 					
 					if (N != null)
@@ -808,8 +806,7 @@ namespace Calteto.Digest{
 				string B = string.Empty;
 				if ( (_Body != null ) && (Signature != null))
 				{
-					XmlNode N = null;
-					N = _Body.SelectSingleNode("CC:SuccessResponse/*/CC:Message", NamespaceManager);
+					XmlNode N = _Body.SelectSingleNode("CC:SuccessResponse/*/CC:Message", NamespaceManager);
 					
 					if (N != null)
 					{
@@ -832,8 +829,7 @@ namespace Calteto.Digest{
 				if ( (_Body != null ) && (Signature != null))
 				{
 					string Code =string.Empty;
-					XmlNode N = null;
-					N = _Body.SelectSingleNode("CC:SuccessResponse/*/CC:Message", NamespaceManager);
+					XmlNode N = _Body.SelectSingleNode("CC:SuccessResponse/*/CC:Message", NamespaceManager);
 					
 					if (N != null && N.Attributes["code"] != null)
 					{
