@@ -235,7 +235,7 @@ namespace Calteto.Digest{
 
 					I =N;
 
-					for(int X = "00000000".Length -1; I > 0;  X--)
+					for(int X = Byte.Length -1; I > 0;  X--)
 					{	
 						Byte[X] =(I%2).ToString()[0];
 						I /= 2;
@@ -574,26 +574,26 @@ namespace Calteto.Digest{
 		private string FindDocTypeClass(XmlNode n, string DocTypeElementName) 
 		{ 
 
-			string SB = string.Empty;
+			string DocTypeClass = string.Empty;
 
 			foreach(XmlNode child in n.ChildNodes) 
 			{ 
 				if (child.Name == DocTypeElementName || child.Name.EndsWith(":" + DocTypeElementName))
 				{
-					SB = child.InnerText;
+					DocTypeClass = child.InnerText;
 				}
 				else
 				{
-					SB = FindDocTypeClass(child, DocTypeElementName);
+					DocTypeClass = FindDocTypeClass(child, DocTypeElementName);
 				}
 
-				if(SB != String.Empty)
+				if(DocTypeClass != String.Empty)
 				{
 					break;
 				}
 			}
 
-			return SB;
+			return DocTypeClass;
 
 		}
 
@@ -855,8 +855,8 @@ namespace Calteto.Digest{
 			XmlNode  N;
 			string Prefix;
 			XmlAttribute  Attrib;
-			XmlNode IRenvelopeparent;
-			XmlNode ReplaceChild;
+			XmlNode DocumentIRenvelope;
+			XmlNode DocumentBody;
 
 			try
 			{
@@ -882,15 +882,15 @@ namespace Calteto.Digest{
 
 				N = this.Sender.ParentNode;
 				N.InsertBefore(this._IRmark, this.Sender);
-				IRenvelopeparent = this.SelectSingleNode("*/" +
+				DocumentIRenvelope = this.SelectSingleNode("*/" +
 					EnvelopeNamespacePrefix +
 					":Body/" +
 					IRenvelopeNamespacePrefix +
 					":IRenvelope",
 					NamespaceManager);
 
-				ReplaceChild =  this.SelectSingleNode("*/" + EnvelopeNamespacePrefix + ":Body", NamespaceManager);
-				ReplaceChild.ReplaceChild(N.ParentNode.CloneNode(true), IRenvelopeparent);
+				DocumentBody =  this.SelectSingleNode("*/" + EnvelopeNamespacePrefix + ":Body", NamespaceManager);
+				DocumentBody.ReplaceChild(N.ParentNode.CloneNode(true), DocumentIRenvelope);
 				N.RemoveChild(this._IRmark);
 
 			}
